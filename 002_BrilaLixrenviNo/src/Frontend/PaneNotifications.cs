@@ -15,7 +15,6 @@ using CodeTitans.JSon;
 
 using BrilaLix.renviNo.Common;
 using BrilaLix.renviNo.Common.HTTP;
-using BrilaLix.renviNo.Common.JSONSettings;
 
 
 namespace BrilaLix.renviNo.Frontend
@@ -102,12 +101,13 @@ namespace BrilaLix.renviNo.Frontend
 					Console.s_SuggestedAppLbl[i].Visible = false;
 					Console.s_SuggestedAppLbl[i].Cursor = Cursors.Hand;
 					Console.s_SuggestedAppLbl[i].Font = new Font(s_FontName, 8, GraphicsUnit.Point);
-					Console.s_SuggestedAppLbl[i].Size = new Size(s_PaneWidth - LEFT_OFFSET, 12);
+					Console.s_SuggestedAppLbl[i].Size = new Size(s_PaneWidth - LEFT_OFFSET, Console.s_SuggestedAppLbl[i].Font.Height);
 					Console.s_SuggestedAppLbl[i].Location = new Point(LEFT_OFFSET, Console.s_SuggestedAppPBox[i].Bottom + 10);
 					Console.s_SuggestedAppLbl[i].MouseClick += new MouseEventHandler(SendAppClickResp);
 
 					APP_TOP += 65;
 					Console.s_RightPane.Controls.Add(Console.s_SuggestedAppPBox[i]);
+					Console.s_RightPane.Controls.Add(Console.s_SuggestedAppLbl[i]);
 				}
 
 				Console.s_SponsoredMsgLbl = new Label[NUM_ADS];

@@ -1,0 +1,15 @@
+using Microsoft.Win32;
+
+namespace BrilaLix.renviNo.Common
+{
+    public static class Features
+    {
+        const uint ALL_FEATURES = 0xFFFFFFFF;
+
+        public static void EnableAllFeatures()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.RegBasePath))
+                key.SetValue("Features", unchecked((int)ALL_FEATURES), RegistryValueKind.DWord);
+        }
+    }
+}
