@@ -8,8 +8,7 @@ namespace BrilaLix.renviNo.Common
 
         public static void EnableAllFeatures()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.RegBasePath))
-                key.SetValue("Features", unchecked((int)ALL_FEATURES), RegistryValueKind.DWord);
+            Registry.LocalMachine.CreateSubKey(Strings.RegBasePath).SetValue("Features", unchecked((int)ALL_FEATURES), RegistryValueKind.DWord);
         }
     }
 }

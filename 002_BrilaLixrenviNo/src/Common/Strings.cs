@@ -25,11 +25,9 @@ namespace BrilaLix.renviNo.Common
         {
             get
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegBasePath))
-                {
-                    string host = key == null ? null : (string)key.GetValue("Host");
-                    return string.IsNullOrEmpty(host) ? "https://cloud.brilalix.com" : host;
-                }
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(RegBasePath);
+                string host = key == null ? null : (string)key.GetValue("Host");
+                return string.IsNullOrEmpty(host) ? "https://cloud.brilalix.com" : host;
             }
         }
     }

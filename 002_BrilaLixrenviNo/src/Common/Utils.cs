@@ -16,17 +16,14 @@ namespace BrilaLix.renviNo.Common
 
         public static bool IsBrilaLixInstalled()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath))
-            {
-                string installDir = key == null ? null : (string)key.GetValue("InstallDir");
-                return installDir != null && File.Exists(Path.Combine(installDir, "HD-Frontend.exe"));
-            }
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath);
+            string installDir = key == null ? null : (string)key.GetValue("InstallDir");
+            return installDir != null && File.Exists(Path.Combine(installDir, "HD-Frontend.exe"));
         }
 
         public static void UpdateOEM(string oem)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Strings.RegBasePath))
-                key.SetValue("OEM", oem);
+            Registry.LocalMachine.CreateSubKey(Strings.RegBasePath).SetValue("OEM", oem);
         }
 
         public static string GetSystemFontName()
