@@ -37,6 +37,8 @@ static class TestEnv
 
     public static string ReadLog(string path, long from)
     {
+        if (!File.Exists(path))
+            return "";
         using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             stream.Seek(Math.Min(from, stream.Length), SeekOrigin.Begin);
