@@ -52,14 +52,14 @@ public class InstallerTests
         return proc.ExitCode;
     }
 
-    /// <summary>Runs up to a message box, which blocks: waits for the log and the registry, then ends the process.</summary>
-    string RunToMessage(string arg, string logged, Func<bool> flushed = null)
+    /// <summary>Runs up to a message box, which blocks: waits for the log and for done(), then ends the process.</summary>
+    string RunToMessage(string arg, string logged, Func<bool> done = null)
     {
         long from = TestEnv.LogLength(InstallerLog);
         Process proc = Start(arg);
         try
         {
-            TestEnv.WaitFor(() => TestEnv.ReadLog(InstallerLog, from).Contains(logged) && (flushed == null || flushed()), logged);
+            TestEnv.WaitFor(() => TestEnv.ReadLog(InstallerLog, from).Contains(logged) && (done == null || done()), logged);
             Assert.False(proc.HasExited);
             return TestEnv.ReadLog(InstallerLog, from);
         }
@@ -146,9 +146,8 @@ public class InstallerTests
     public void ARunWhileTheDownloadIsInProgressStopsAtItsMessage()
     {
         SetReg("InstallType", "split", "InstallDir", Runtime());
-        long from = TestEnv.LogLength(InstallerLog);
-        RunToMessage("nofe", "CLR version", () => { System.Threading.Thread.Sleep(3000); return true; });
-        Assert.DoesNotContain("GA event Started", TestEnv.ReadLog(InstallerLog, from));
+        string log = RunToMessage("nofe", "CLR version", () => { System.Threading.Thread.Sleep(3000); return true; });
+        Assert.DoesNotContain("GA event Started", log);
     }
 
     [Fact]
