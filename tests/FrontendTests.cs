@@ -105,9 +105,9 @@ public class FrontendTests : IClassFixture<FrontendFixture>
         string log = ShowAndWait(json["apps"], json["ads"]);
         Assert.Contains("Hiding right pane", log);
         Assert.Contains("Failed to download file: " + m_Fixture.Server.Url + "/gone.png", log);
-        Assert.Equal(new[] { "Red Game", "Green", "New ad" }, FrontendFixture.OnUi(() => new[]
+        Assert.Equal(new object[] { false, "Green", "New ad" }, FrontendFixture.OnUi(() => new object[]
         {
-            Console.s_SuggestedAppLbl[0].Text, Console.s_SuggestedAppLbl[1].Text, Console.s_SponsoredMsgLbl[0].Text
+            Console.s_SuggestedAppLbl[0].Visible, Console.s_SuggestedAppLbl[1].Text, Console.s_SponsoredMsgLbl[0].Text
         }));
 
         json = new JSonReader().ReadAsJSonObject(m_Fixture.Contents);

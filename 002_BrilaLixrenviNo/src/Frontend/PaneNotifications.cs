@@ -160,8 +160,9 @@ namespace BrilaLix.renviNo.Frontend
 			else
 				s_IsFirstCall = false;
 
-            RegistryKey brivonorKey = Registry.LocalMachine.OpenSubKey("Software\\BrilaLix");
-            string installDir = (string)brivonorKey.GetValue("InstallDir");
+            string installDir;
+            using (RegistryKey brivonorKey = Registry.LocalMachine.OpenSubKey("Software\\BrilaLix"))
+                installDir = (brivonorKey != null) ? (string)brivonorKey.GetValue("InstallDir") : null;
 			string contentPath = Path.Combine(Strings.BrivonorUserDataDir, "PaneContents");
 
 			int numAds = 0;
@@ -191,11 +192,17 @@ namespace BrilaLix.renviNo.Frontend
 				string imagePath = String.Format("SuggestedAppImage{0}_{1}.png", i, rand.Next());
 				imagePath = Path.Combine(contentPath, imagePath);
 
+				/* release the earlier image: a slot whose download fails stays hidden */
+				System.Drawing.Image oldImage = Console.s_SuggestedAppPBox[i].BackgroundImage;
+				Console.s_SuggestedAppPBox[i].BackgroundImage = null;
+				if (oldImage != null)
+					oldImage.Dispose();
+
 				/* download image from s_AppsJson[i]["icon_url"] to imagePath*/
 				try
 				{
-			        WebClient client = new WebClient();
-	            	client.DownloadFile(s_AppsJson[i]["icon_url"].ToString(), imagePath);
+			        using (WebClient client = new WebClient())
+	            		client.DownloadFile(s_AppsJson[i]["icon_url"].ToString(), imagePath);
 				}
 				catch (Exception e)
 				{
@@ -209,8 +216,8 @@ namespace BrilaLix.renviNo.Frontend
 				/* set app name */
 				String appName = s_AppsJson[i]["name"].ToString();
 				int lblLength = s_PaneWidth - (LEFT_OFFSET + 4);
-				if (appName.Length > lblLength)
-					appName = appName.Substring(0, lblLength);
+				while (TextRenderer.MeasureText(appName, Console.s_SuggestedAppLbl[i].Font).Width > lblLength)
+					appName = appName.Substring(0, appName.Length - 1);
 				Console.s_SuggestedAppLbl[i].Text = appName;
 
 				s_ToolTip.SetToolTip(Console.s_SuggestedAppPBox[i], "Install " + appName);
@@ -249,13 +256,14 @@ namespace BrilaLix.renviNo.Frontend
 		static void ShowRightPane()
 		{
 			Logger.Info("Showing right pane...");
-			for (int i = 0; i < s_AppsCount; i++)
+			for (int i = 0; i < NUM_APPS; i++)
 			{
-				Console.s_SuggestedAppPBox[i].Visible = true;
-				Console.s_SuggestedAppLbl[i].Visible = true;
+				bool shown = i < s_AppsCount && Console.s_SuggestedAppPBox[i].BackgroundImage != null;
+				Console.s_SuggestedAppPBox[i].Visible = shown;
+				Console.s_SuggestedAppLbl[i].Visible = shown;
 			}
-			for (int i = 0; i < s_AdsCount; i++)
-				Console.s_SponsoredMsgLbl[i].Visible = true;
+			for (int i = 0; i < NUM_ADS; i++)
+				Console.s_SponsoredMsgLbl[i].Visible = i < s_AdsCount;
 
 			Console.s_CurrentAppLbl.Visible = true;
 

@@ -97,6 +97,8 @@ namespace BrilaLix.renviNo.Frontend
                 slots [slot].down = true;
                 slots [slot].x = x;
                 slots [slot].y = y;
+                actions.Add (new Action (slot, true, x, y));
+                return;
             }
             if (slots [slot].x == x && slots [slot].y == y) {
                 return;
