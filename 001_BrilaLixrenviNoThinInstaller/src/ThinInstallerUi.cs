@@ -76,6 +76,7 @@ namespace BrilaLix.renviNo.ThinInstaller
                 Application.DoEvents();
                 Thread.Sleep(10);
             }
+            client.Dispose();
             if (result.Error != null)
                 throw result.Error;
 

@@ -25,8 +25,9 @@ namespace BrilaLix.renviNo.Common
         {
             get
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(RegBasePath);
-                string host = key == null ? null : (string)key.GetValue("Host");
+                string host;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RegBasePath))
+                    host = key == null ? null : (string)key.GetValue("Host");
                 return string.IsNullOrEmpty(host) ? "https://cloud.brilalix.com" : host;
             }
         }

@@ -16,8 +16,9 @@ namespace BrilaLix.renviNo.Common
 
         public static bool IsBrilaLixInstalled()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath);
-            string installDir = key == null ? null : (string)key.GetValue("InstallDir");
+            string installDir;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Strings.RegBasePath))
+                installDir = key == null ? null : (string)key.GetValue("InstallDir");
             return installDir != null && File.Exists(Path.Combine(installDir, "HD-Frontend.exe"));
         }
 

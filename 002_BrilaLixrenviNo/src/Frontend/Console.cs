@@ -55,7 +55,9 @@ namespace BrilaLix.renviNo.Frontend
         {
             try
             {
-                string text = new WebClient().DownloadString(Strings.CloudHost + Strings.PaneContentsUrl);
+                string text;
+                using (WebClient client = new WebClient())
+                    text = client.DownloadString(Strings.CloudHost + Strings.PaneContentsUrl);
                 IJSonObject json = new JSonReader().ReadAsJSonObject(text);
                 PaneNotifications.ShowPane(json["apps"], json["ads"]);
             }
