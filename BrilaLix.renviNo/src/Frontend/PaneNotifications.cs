@@ -73,7 +73,7 @@ namespace BrilaLix.renviNo.Frontend
 				Console.s_CurrentAppLbl.Location = new Point(LEFT_OFFSET, 40);
 				Console.s_CurrentAppLbl.Size = new Size(s_PaneWidth-10, 40);
 				Console.s_CurrentAppLbl.Text = "Suggested Apps";
-				Console.s_CurrentAppLbl.Font = new Font(s_FontName, 8, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+				Console.s_CurrentAppLbl.Font = new Font(s_FontName, 8, FontStyle.Regular, GraphicsUnit.Point, 0);
 				Console.s_CurrentAppLbl.Visible = false;
 
 				Console.s_SuggestedAppPBox = new PictureBox[NUM_APPS];
@@ -85,7 +85,7 @@ namespace BrilaLix.renviNo.Frontend
 				{
 					/* create picture box for the app */
 					Console.s_SuggestedAppPBox[i] = new PictureBox();
-					Console.s_SuggestedAppPBox[i].Name = string.Format("{0}_app", i);;
+					Console.s_SuggestedAppPBox[i].Name = string.Format("{0}_app", i);
 					Console.s_SuggestedAppPBox[i].Location = new Point((s_PaneWidth-48)/2, APP_TOP);
 					Console.s_SuggestedAppPBox[i].Size = new Size(48, 48);
 					Console.s_SuggestedAppPBox[i].BackgroundImageLayout = ImageLayout.Stretch;
@@ -95,7 +95,7 @@ namespace BrilaLix.renviNo.Frontend
 
 					/* create label for the app name */
      				Console.s_SuggestedAppLbl[i] = new Label();
-					Console.s_SuggestedAppLbl[i].Name = string.Format("{0}_app", i);;
+					Console.s_SuggestedAppLbl[i].Name = string.Format("{0}_app", i);
 					Console.s_SuggestedAppLbl[i].BackColor = Color.Black;
 					Console.s_SuggestedAppLbl[i].ForeColor = Color.White;
 					Console.s_SuggestedAppLbl[i].Visible = false;
@@ -193,7 +193,7 @@ namespace BrilaLix.renviNo.Frontend
 				imagePath = Path.Combine(contentPath, imagePath);
 
 				/* release the earlier image: a slot whose download fails stays hidden */
-				System.Drawing.Image oldImage = Console.s_SuggestedAppPBox[i].BackgroundImage;
+				Image oldImage = Console.s_SuggestedAppPBox[i].BackgroundImage;
 				Console.s_SuggestedAppPBox[i].BackgroundImage = null;
 				if (oldImage != null)
 					oldImage.Dispose();
@@ -211,12 +211,12 @@ namespace BrilaLix.renviNo.Frontend
 				}
 
 				/* set the image for the picture box */
-				Console.s_SuggestedAppPBox[i].BackgroundImage = System.Drawing.Image.FromFile(imagePath);
+				Console.s_SuggestedAppPBox[i].BackgroundImage = Image.FromFile(imagePath);
 
 				/* set app name */
 				String appName = s_AppsJson[i]["name"].ToString();
-				int lblLength = s_PaneWidth - (LEFT_OFFSET + 4);
-				while (TextRenderer.MeasureText(appName, Console.s_SuggestedAppLbl[i].Font).Width > lblLength)
+				int lblWidth = s_PaneWidth - (LEFT_OFFSET + 4);
+				while (TextRenderer.MeasureText(appName, Console.s_SuggestedAppLbl[i].Font).Width > lblWidth)
 					appName = appName.Substring(0, appName.Length - 1);
 				Console.s_SuggestedAppLbl[i].Text = appName;
 
@@ -290,12 +290,12 @@ namespace BrilaLix.renviNo.Frontend
 				String packageName = s_AppsJson[index]["pkgName"].ToString();
 
 				// Send POST to the local service for app install
-				System.Collections.Generic.Dictionary<string, string> post_data
-						= new System.Collections.Generic.Dictionary<string, string>();
+				Dictionary<string, string> post_data
+						= new Dictionary<string, string>();
 				post_data.Add("package", packageName);
 
 				string url = string.Format("http://127.0.0.1:{0}/{1}", VmCmdHandler.s_ServerPort, Strings.AppInstallUrl);
-				Logger.Info("sending app click resp for: {0} to url: {1}", s_AppsJson[index]["pkgName"], url);
+				Logger.Info("sending app click resp for: {0} to url: {1}", packageName, url);
 
 				GoogleAnalytics.TrackEventAsync(new GoogleAnalytics.Event("SuggestedAppsClicked", appName, packageName, 1),
 					Strings.GAUserAccountSuggestedApps);
