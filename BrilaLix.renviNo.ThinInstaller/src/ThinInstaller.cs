@@ -15,7 +15,7 @@ namespace BrilaLix.renviNo.ThinInstaller
     {
 
         public static string s_CommonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        public static string s_ProgramName = string.Format("ThinInstaller_{0}", "0.7.18.921");
+        public static string s_ProgramName = string.Format("ThinInstaller_{0}", ThinInstallerUi.VERSION);
         public static Mutex s_ThinInstallerLock;
         public static bool s_SpawnApps = false;
         public static bool s_NoFE = false;
@@ -180,10 +180,10 @@ namespace BrilaLix.renviNo.ThinInstaller
                 if (!String.IsNullOrEmpty(existingVersion))
                 {
                     string modifiedExistingVersion = existingVersion.Substring(0, existingVersion.LastIndexOf('.')) + ".0";
-                    string modifiedNewVersion = "0.7.18.921".Substring(0, "0.7.18.921".LastIndexOf('.')) + ".0";
+                    string modifiedNewVersion = ThinInstallerUi.VERSION.Substring(0, ThinInstallerUi.VERSION.LastIndexOf('.')) + ".0";
                     Version installedVersion = new Version(modifiedExistingVersion);
                     Version newVersion = new Version(modifiedNewVersion);
-                    Logger.Info("Installed Version: {0}, new version: {1}", existingVersion, "0.7.18.921");
+                    Logger.Info("Installed Version: {0}, new version: {1}", existingVersion, ThinInstallerUi.VERSION);
 
                     // Equal versions also abort, not only older new versions.
                     if (newVersion <= installedVersion)

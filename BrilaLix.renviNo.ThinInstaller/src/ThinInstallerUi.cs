@@ -24,7 +24,7 @@ namespace BrilaLix.renviNo.ThinInstaller
         public static bool s_GlCheck = true;
         public static bool s_SoftGl = false;
 
-        const string VERSION = "0.7.18.921";
+        internal const string VERSION = "0.7.18.921";
         const string UNINSTALL_KEY = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix";
 
         InstallType m_InstallType;
